@@ -76,13 +76,13 @@ namespace DorbeTro
                         SalesDocumentBase newSDRecord = null;
 
                         // get file type based on file name
-                        if (file.Split('\\').Last().ToLower().Contains("quote"))
+                        if (file.Split(Path.DirectorySeparatorChar).Last().ToLower().Contains("quote"))
                         {
                             Console.WriteLine("Creating Sage quote object");
                             newSDRecord = new SalesOrderQuotation();
                             type = "quote";
                         }
-                        else if (file.Split('\\').Last().ToLower().Contains("credit request"))
+                        else if (file.Split(Path.DirectorySeparatorChar).Last().ToLower().Contains("credit request"))
                         {
                             Console.WriteLine("Creating Sage credit note object");
                             newSDRecord = new CreditNote();
@@ -1155,22 +1155,22 @@ namespace DorbeTro
                         {
                             System.IO.Directory.CreateDirectory(DirectoryLoc + "SuccessfulQuoteImports");
                             System.IO.Directory.CreateDirectory(DirectoryLoc + "FailedQuoteImports");
-                            successDirectoryPath = DirectoryLoc + "SuccessfulQuoteImports\\";
-                            failedDirectoryPath = DirectoryLoc + "FailedQuoteImports\\";
+                            successDirectoryPath = DirectoryLoc + "SuccessfulQuoteImports" + Path.DirectorySeparatorChar;
+                            failedDirectoryPath = DirectoryLoc + "FailedQuoteImports" + Path.DirectorySeparatorChar;
                         }
                         else if (type.Equals("order"))
                         {
                             System.IO.Directory.CreateDirectory(DirectoryLoc + "SuccessfulOrderImports");
                             System.IO.Directory.CreateDirectory(DirectoryLoc + "FailedOrderImports");
-                            successDirectoryPath = DirectoryLoc + "SuccessfulOrderImports\\";
-                            failedDirectoryPath = DirectoryLoc + "FailedOrderImports\\";
+                            successDirectoryPath = DirectoryLoc + "SuccessfulOrderImports" + Path.DirectorySeparatorChar;
+                            failedDirectoryPath = DirectoryLoc + "FailedOrderImports" + Path.DirectorySeparatorChar;
                         }
                         else
                         {
                             System.IO.Directory.CreateDirectory(DirectoryLoc + "SuccessfulCreditNoteImports");
                             System.IO.Directory.CreateDirectory(DirectoryLoc + "FailedCreditNoteImports");
-                            successDirectoryPath = DirectoryLoc + "SuccessfulCreditNoteImports\\";
-                            failedDirectoryPath = DirectoryLoc + "FailedCreditNoteImports\\";
+                            successDirectoryPath = DirectoryLoc + "SuccessfulCreditNoteImports" + Path.DirectorySeparatorChar;
+                            failedDirectoryPath = DirectoryLoc + "FailedCreditNoteImports" + Path.DirectorySeparatorChar;
                         }
 
                         bool SaveToDBException = false;
@@ -1221,22 +1221,22 @@ namespace DorbeTro
                                 {
 
                                     // Delete Existing processed file with the same name (to avoid error message "File Already Exists")
-                                    if (File.Exists(successDirectoryPath + file.Split('\\')[file.Split('\\').Length - 1]))
+                                    if (File.Exists(successDirectoryPath + file.Split(Path.DirectorySeparatorChar)[file.Split(Path.DirectorySeparatorChar).Length - 1]))
                                     {
-                                        File.Delete(successDirectoryPath + file.Split('\\')[file.Split('\\').Length - 1]);
+                                        File.Delete(successDirectoryPath + file.Split(Path.DirectorySeparatorChar)[file.Split(Path.DirectorySeparatorChar).Length - 1]);
                                     }
 
                                     // Delete Existing result response file with the same name (to avoid error message "File Already Exists")
-                                    if (File.Exists(successDirectoryPath + file.Split('\\')[file.Split('\\').Length - 1] + "Results.txt"))
+                                    if (File.Exists(successDirectoryPath + file.Split(Path.DirectorySeparatorChar)[file.Split(Path.DirectorySeparatorChar).Length - 1] + "Results.txt"))
                                     {
-                                        File.Delete(successDirectoryPath + file.Split('\\')[file.Split('\\').Length - 1] + "Results.txt");
+                                        File.Delete(successDirectoryPath + file.Split(Path.DirectorySeparatorChar)[file.Split(Path.DirectorySeparatorChar).Length - 1] + "Results.txt");
                                     }
                                     // Move processed file to the correct directory
-                                    System.IO.File.Move(file, successDirectoryPath + file.Split('\\')[file.Split('\\').Length - 1]);
+                                    System.IO.File.Move(file, successDirectoryPath + file.Split(Path.DirectorySeparatorChar)[file.Split(Path.DirectorySeparatorChar).Length - 1]);
                                 }
 
                                 // Create Result Response File in the POST directory - same FileName + Results.txt
-                                using (StreamWriter outputFile = File.CreateText(successDirectoryPath + file.Split('\\')[file.Split('\\').Length - 1] + "Results.txt"))
+                                using (StreamWriter outputFile = File.CreateText(successDirectoryPath + file.Split(Path.DirectorySeparatorChar)[file.Split(Path.DirectorySeparatorChar).Length - 1] + "Results.txt"))
                                 {
                                     if (type.Equals("quote"))
                                     {
@@ -1319,25 +1319,25 @@ namespace DorbeTro
                             {
                                 // The error file name is the input file name with "Error.txt"
                                 // appended.
-                                string errorFile = failedDirectoryPath + file.Split('\\')[file.Split('\\').Length - 1] + "Error.txt";
+                                string errorFile = failedDirectoryPath + file.Split(Path.DirectorySeparatorChar)[file.Split(Path.DirectorySeparatorChar).Length - 1] + "Error.txt";
 
                                 if (!isException)
                                 {
 
                                     // Delete Existing processed file with the same name (to avoid error message "File Already Exists")
-                                    if (File.Exists(failedDirectoryPath + file.Split('\\')[file.Split('\\').Length - 1]))
+                                    if (File.Exists(failedDirectoryPath + file.Split(Path.DirectorySeparatorChar)[file.Split(Path.DirectorySeparatorChar).Length - 1]))
                                     {
-                                        File.Delete(failedDirectoryPath + file.Split('\\')[file.Split('\\').Length - 1]);
+                                        File.Delete(failedDirectoryPath + file.Split(Path.DirectorySeparatorChar)[file.Split(Path.DirectorySeparatorChar).Length - 1]);
                                     }
 
                                     // Delete Existing error file with the same name (to avoid error message "File Already Exists")
-                                    if (File.Exists(successDirectoryPath + file.Split('\\')[file.Split('\\').Length - 1] + "Error.txt"))
+                                    if (File.Exists(successDirectoryPath + file.Split(Path.DirectorySeparatorChar)[file.Split(Path.DirectorySeparatorChar).Length - 1] + "Error.txt"))
                                     {
-                                        File.Delete(successDirectoryPath + file.Split('\\')[file.Split('\\').Length - 1] + "Error.txt");
+                                        File.Delete(successDirectoryPath + file.Split(Path.DirectorySeparatorChar)[file.Split(Path.DirectorySeparatorChar).Length - 1] + "Error.txt");
                                     }
 
                                     // Move processed file to the correct error directory
-                                    File.Move(file, failedDirectoryPath + file.Split('\\')[file.Split('\\').Length - 1]);
+                                    File.Move(file, failedDirectoryPath + file.Split(Path.DirectorySeparatorChar)[file.Split(Path.DirectorySeparatorChar).Length - 1]);
                                 }
                                 // Create Error Response File in the POST directory - same FileName + Error.txt
                                 using (StreamWriter outputFile = File.CreateText(errorFile))
@@ -1456,9 +1456,9 @@ namespace DorbeTro
         private void ReplaceFilesWithTheCorrectSDKFiles(string version)
         {
             Console.WriteLine("Version received: " + version);
-            Console.WriteLine("Path of SDK folder: " + AppDomain.CurrentDomain.BaseDirectory + "SDKs\\Pastel.Evolution." + version + "\\");
+            Console.WriteLine("Path of SDK folder: " + AppDomain.CurrentDomain.BaseDirectory + "SDKs" + Path.DirectorySeparatorChar + "Pastel.Evolution." + version + Path.DirectorySeparatorChar);
             // Read All DLLs in Folder
-            string[] dlls = this.GetAllDllsInFolder(AppDomain.CurrentDomain.BaseDirectory + "SDKs\\Pastel.Evolution." + version + "\\");
+            string[] dlls = this.GetAllDllsInFolder(AppDomain.CurrentDomain.BaseDirectory + "SDKs" + Path.DirectorySeparatorChar + "Pastel.Evolution." + version + Path.DirectorySeparatorChar);
             Console.WriteLine("After GetAllDllsInFolder...");
             // Load all dlls
             foreach (string d in dlls)
@@ -1466,7 +1466,7 @@ namespace DorbeTro
             Console.WriteLine("After for each of loadFile...");
 
             // Redirect classnames
-            RedirectAssembly("Pastel.Evolution", new Version(ConvertToVersionFormat(version)), "86ac4c1500a3756", AppDomain.CurrentDomain.BaseDirectory + "SDKs\\Pastel.Evolution." + version + "\\Pastel.Evolution.dll");
+            RedirectAssembly("Pastel.Evolution", new Version(ConvertToVersionFormat(version)), "86ac4c1500a3756", AppDomain.CurrentDomain.BaseDirectory + "SDKs" + Path.DirectorySeparatorChar + "Pastel.Evolution." + version + Path.DirectorySeparatorChar + "Pastel.Evolution.dll");
             Console.WriteLine("After redirect assembly...");
             Assembly[] assemblies = AppDomain.CurrentDomain.GetAssemblies();
             Console.WriteLine("List of assemblies loaded in current appdomain:");
@@ -1521,7 +1521,7 @@ namespace DorbeTro
             Console.WriteLine("Done renaming files...");
 
             // Copy Files from Folder SDK to Root folder
-            CopyFiles(AppDomain.CurrentDomain.BaseDirectory + "SDKs\\Pastel.Evolution." + version + "\\", AppDomain.CurrentDomain.BaseDirectory);           
+            CopyFiles(AppDomain.CurrentDomain.BaseDirectory + "SDKs" + Path.DirectorySeparatorChar + "Pastel.Evolution." + version + Path.DirectorySeparatorChar, AppDomain.CurrentDomain.BaseDirectory);           
             Console.WriteLine("Done copying files...");
         }
 
