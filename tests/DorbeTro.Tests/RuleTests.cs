@@ -1,0 +1,53 @@
+namespace DorbeTro.Tests;
+
+/// <summary>The header, line and error rules that the imports rest on.</summary>
+public class RuleTests
+{
+    [Fact]
+    public void HeaderColumnsFallBackAndAreCutAsTheProgramSays()
+    {
+        using var importer = new Importer();
+        string header = "CustomerCode,BranchCode,Reference,CustomFieldOrder: ucSOSource,TaxMode,MessageBox,CustomerDelID,AddressDelivery,Date,ProductCode,Warehouse,Quantity,UnitPrice";
+        importer.Csv("ExportA.csv", header, $"CASH,,{new string('r', 60)},mail,INCLUSIVE,{new string('m', 600)},99,,2026-12-05,BOLT,MAIN,1,3");
+        importer.Csv("ExportB.csv", header, "WALKIN,CPT,,,other,short,99,\"Unit 5\nPark Lane\",2026-12-05,BOLT,MAIN,1,3");
+
+        importer.Run();
+
+        Assert.Equal("1|50|Inclusive|255|255|90|1 Main Road\nSandton\n\n\n\n2196",
+            importer.Rows("SELECT BranchID, length(ExternalOrderNo), TaxMode, length(MessageLine1), length(MessageLine2), length(MessageLine3), DeliverTo FROM SalesDocument WHERE CustomerID = 1"));
+        Assert.Equal("mail", importer.Rows("SELECT Value FROM SalesDocumentUserField JOIN SalesDocument ON ID = DocumentID WHERE CustomerID = 1"));
+        Assert.Equal("Exclusive|short|||Unit 5\nPark Lane\n\n\n\n",
+            importer.Rows("SELECT TaxMode, MessageLine1, MessageLine2, MessageLine3, DeliverTo FROM SalesDocument WHERE CustomerID = 2"));
+    }
+
+    [Fact]
+    public void LineQuantitiesPricesUnitsAndDiscountsFollowTheRules()
+    {
+        using var importer = new Importer();
+        importer.Csv("Export4.csv", "CustomerCode,Date,ProductCode,Warehouse,Quantity,UnitPrice,QtyReserved,QtyConfirmed,UnitName,LineDiscountPercentage",
+            "CASH,2026-12-06,BOLT,MAIN,10,19.994,y,y,,150",
+            "CASH,2026-12-06,NUT,MAIN,3,2,y,y,EA,-5",
+            "CASH,2026-12-06,WASHER,MAIN,5,1,y,y,,12.5");
+
+        importer.Run();
+
+        Assert.Equal("1|10|4|4|19.99|2|0;2|3|0|0|2|1|0;3|5|5|5|1||12.5",
+            importer.Rows("SELECT ItemID, Quantity, Reserved, ToProcess, UnitSellingPrice, UnitID, DiscountPercent FROM SalesDocumentLine ORDER BY ID"));
+    }
+
+    [Fact]
+    public void FilesThatBreakARuleFailWithTheirReason()
+    {
+        using var importer = new Importer();
+        importer.Csv("Export5.csv", "Date,ProductCode,Warehouse,Quantity,UnitPrice", "2026-12-07,BOLT,MAIN,1,3");
+        importer.Csv("Export6.csv", "CustomerCode,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,2026-12-07,BOLT,EAST,1,3");
+        importer.Csv("Export7.csv", "CustomerCode,CustomFieldOrder: ucNope,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,x,2026-12-07,BOLT,MAIN,1,3");
+
+        importer.Run();
+
+        Assert.Equal("0", importer.Rows("SELECT COUNT(*) FROM SalesDocument"));
+        Assert.Contains("The columns CustomerID or CustomerCode must be present in the file", importer.Read("FailedOrderImports/Export5.csvError.txt"));
+        Assert.Contains("Make sure the ProductCode 'BOLT' is linked to the warehouse", importer.Read("FailedOrderImports/Export6.csvError.txt"));
+        Assert.Contains("ucNope", importer.Read("FailedOrderImports/Export7.csvError.txt"));
+    }
+}
