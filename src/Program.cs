@@ -30,6 +30,8 @@ namespace DorbeTro
         private static void Main(string[] args)
         {
             Program program = new Program();
+            program.ReplaceFilesWithTheCorrectSDKFiles(program.EvolutionSDKVersion);
+            program.ReplaceTheCorrectVersionSDKFiles(program.EvolutionSDKVersion);
             DatabaseContext.Initialise(program.ConString1, program.ConString2, program.serialNum, program.authkey);
             program.DoOrders();
         }

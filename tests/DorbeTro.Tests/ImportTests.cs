@@ -69,6 +69,22 @@ public class ImportTests
     }
 
     [Fact]
+    public void SdkFolderOfTheSettingIsPutInPlaceAndTheOrderIsStillSaved()
+    {
+        using var importer = new Importer();
+        File.Delete(Path.Combine(importer.App, "renamed_Pastel.Evolution.dll"));
+        File.WriteAllText(Path.Combine(importer.App, "SDKs/Pastel.Evolution.7.20.0.1/extra.txt"), "sdk");
+        importer.Csv("Export8.csv", "CustomerCode,Date," + Lines, "CASH,2026-12-08,BOLT,MAIN,1,3");
+
+        importer.Run();
+
+        Assert.True(File.Exists(Path.Combine(importer.App, "renamed_Pastel.Evolution.dll")));
+        Assert.True(File.Exists(Path.Combine(importer.App, "Pastel.Evolution.dll")));
+        Assert.Equal("sdk", File.ReadAllText(Path.Combine(importer.App, "extra.txt")));
+        Assert.Equal("SO0000001", importer.Rows("SELECT OrderNo FROM SalesDocument"));
+    }
+
+    [Fact]
     public void MissingSettingStopsTheProgramBeforeAnyFileIsRead()
     {
         using var importer = new Importer(skipSetting: "authKey");
