@@ -366,16 +366,13 @@ namespace DorbeTro
                                         string[] date = null;
                                         if (deliveryDate.Contains('/')) {  date = deliveryDate.Split('/'); }
                                         else if (deliveryDate.Contains('-')) { date = deliveryDate.Split('-'); }
-                                        // The parts are parsed before the try block. A malformed
-                                        // date therefore throws here rather than being reported
-                                        // through the catch below.
-                                        int year = int.Parse(date[0]);
-                                        int month = int.Parse(date[1]);
-                                        int day = int.Parse(date[2]);
 
 
                                         try
                                         {
+                                            int year = int.Parse(date[0]);
+                                            int month = int.Parse(date[1]);
+                                            int day = int.Parse(date[2]);
                                             if (!deliveryDate.ToLower().Equals(""))
                                             {
                                                 //set the delivery date
@@ -791,9 +788,7 @@ namespace DorbeTro
                                 else if (CSVContainHeader(csv, "ProductCode"))
                                 {
                                     string productCode = GetFieldValueFromCSV(csv, "ProductCode");
-                                    // The console message says "customer" while the error text
-                                    // says "product". Only the error text reaches the error file.
-                                    Console.WriteLine("Failed to find customer with code '" + productCode + "'");
+                                    Console.WriteLine("Failed to find product with code '" + productCode + "'");
                                     error = "Failed to find product with code '" + productCode + "'";
                                     error += e.ToString();
                                 }
@@ -897,11 +892,10 @@ namespace DorbeTro
                                 try
                                 {
                                     Console.WriteLine("Setting document line reserved quantity");
-                                    // Stock is looked up by the ProductCode column even when the
-                                    // line's item was found by ProductID. Without a ProductCode
-                                    // column the lookup gets an empty code. Example: quantity 10
+                                    // Stock is that of the line's own item, whether it was found
+                                    // by ProductID or ProductCode. Example: quantity 10
                                     // with 4 free reserves 4; with -2 free it reserves 0.
-                                    InventoryItem inventoryItem = new InventoryItem(GetFieldValueFromCSV(csv, "ProductCode"));
+                                    InventoryItem inventoryItem = o.InventoryItem;
                                     Console.WriteLine("Quantity on Hand for product " + GetFieldValueFromCSV(csv, "ProductCode") + " is " + inventoryItem.QtyFree);
 
                                     if (inventoryItem.QtyFree >= quantitiyReserved)
@@ -930,7 +924,7 @@ namespace DorbeTro
                                 try
                                 {
                                     Console.WriteLine("Setting document line confirmed quantity");
-                                    InventoryItem inventoryItem = new InventoryItem(GetFieldValueFromCSV(csv, "ProductCode"));
+                                    InventoryItem inventoryItem = o.InventoryItem;
                                     Console.WriteLine("Quantity on Hand for product " + GetFieldValueFromCSV(csv, "ProductCode") + " is " + inventoryItem.QtyFree);
 
                                     // This applies the same capping as the reserved quantity.

@@ -28,11 +28,13 @@ public class RuleTests
             "CASH,2026-12-06,BOLT,MAIN,10,19.994,y,y,,150",
             "CASH,2026-12-06,NUT,MAIN,3,2,y,y,EA,-5",
             "CASH,2026-12-06,WASHER,MAIN,5,1,y,y,,12.5");
+        importer.Csv("Export9.csv", "CustomerCode,Date,ProductID,Warehouse,Quantity,UnitPrice,QtyReserved", "WALKIN,2026-12-06,1,MAIN,10,1,y");
 
         importer.Run();
 
         Assert.Equal("1|10|4|4|19.99|2|0;2|3|0|0|2|1|0;3|5|5|5|1||12.5",
-            importer.Rows("SELECT ItemID, Quantity, Reserved, ToProcess, UnitSellingPrice, UnitID, DiscountPercent FROM SalesDocumentLine ORDER BY ID"));
+            importer.Rows("SELECT ItemID, Quantity, Reserved, ToProcess, UnitSellingPrice, UnitID, DiscountPercent FROM SalesDocumentLine WHERE DocumentID IN (SELECT ID FROM SalesDocument WHERE CustomerID = 1) ORDER BY ID"));
+        Assert.Equal("1|4", importer.Rows("SELECT ItemID, Reserved FROM SalesDocumentLine WHERE DocumentID IN (SELECT ID FROM SalesDocument WHERE CustomerID = 2)"));
     }
 
     [Fact]
@@ -42,10 +44,16 @@ public class RuleTests
         importer.Csv("Export5.csv", "Date,ProductCode,Warehouse,Quantity,UnitPrice", "2026-12-07,BOLT,MAIN,1,3");
         importer.Csv("Export6.csv", "CustomerCode,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,2026-12-07,BOLT,EAST,1,3");
         importer.Csv("Export7.csv", "CustomerCode,CustomFieldOrder: ucNope,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,x,2026-12-07,BOLT,MAIN,1,3");
+        importer.Csv("Export8.csv", "CustomerCode,DeliveryDate,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,soon,2026-12-07,BOLT,MAIN,1,3");
+        importer.Csv("Export9.csv", "CustomerCode,DeliveryDate,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,2026-xx-01,2026-12-07,BOLT,MAIN,1,3");
+        importer.Csv("ExportOk.csv", "CustomerCode,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,2026-12-07,BOLT,MAIN,1,3");
 
         importer.Run();
 
-        Assert.Equal("0", importer.Rows("SELECT COUNT(*) FROM SalesDocument"));
+        Assert.Equal("1", importer.Rows("SELECT COUNT(*) FROM SalesDocument"));
+        Assert.True(File.Exists(importer.Orders + "SuccessfulOrderImports/ExportOk.csv"));
+        Assert.Contains("Failed to assign the delivery date 'soon'", importer.Read("FailedOrderImports/Export8.csvError.txt"));
+        Assert.Contains("Failed to assign the delivery date '2026-xx-01'", importer.Read("FailedOrderImports/Export9.csvError.txt"));
         Assert.Contains("The columns CustomerID or CustomerCode must be present in the file", importer.Read("FailedOrderImports/Export5.csvError.txt"));
         Assert.Contains("Make sure the ProductCode 'BOLT' is linked to the warehouse", importer.Read("FailedOrderImports/Export6.csvError.txt"));
         Assert.Contains("ucNope", importer.Read("FailedOrderImports/Export7.csvError.txt"));
