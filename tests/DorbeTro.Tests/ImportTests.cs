@@ -73,7 +73,7 @@ public class ImportTests
     {
         using var importer = new Importer();
         File.Delete(Path.Combine(importer.App, "renamed_Pastel.Evolution.dll"));
-        File.WriteAllText(Path.Combine(importer.App, "SDKs/Pastel.Evolution.7.20.0.1/extra.txt"), "sdk");
+        File.WriteAllText(Path.Combine(Directory.GetDirectories(Path.Combine(importer.App, "SDKs")).Single(), "extra.txt"), "sdk");
         importer.Csv("Export8.csv", "CustomerCode,Date," + Lines, "CASH,2026-12-08,BOLT,MAIN,1,3");
 
         importer.Run();

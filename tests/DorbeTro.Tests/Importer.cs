@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Reflection;
+using System.Xml.Linq;
 using Microsoft.Data.Sqlite;
 
 namespace DorbeTro.Tests;
@@ -40,14 +41,14 @@ sealed class Importer : IDisposable
             File.Copy(file, copy);
         }
         Directory.CreateDirectory(Orders);
-        var settings = new Dictionary<string, string>
-        {
-            ["DirectoryLoc"] = Orders, ["ConnectionString"] = "Data Source=" + Path.Combine(Root, "company.db"),
-            ["CommonConnectionString"] = "", ["EvolutionSDKVersion"] = "7.20.0.1", ["serialNum"] = "S", ["authKey"] = "A",
-        };
-        settings.Remove(skipSetting ?? "");
-        File.WriteAllText(Path.Combine(App, "DorbeTro.dll.config"), "<configuration><appSettings>"
-            + string.Concat(settings.Select(s => $"<add key=\"{s.Key}\" value=\"{s.Value}\" />")) + "</appSettings></configuration>");
+        // The program's own settings, with DirectoryLoc and ConnectionString pointed into this folder.
+        var config = XDocument.Load(Path.Combine(App, "DorbeTro.dll.config"));
+        XElement Add(string key) => config.Descendants("add").Single(a => (string)a.Attribute("key") == key);
+        Add("DirectoryLoc").SetAttributeValue("value", Orders);
+        Add("ConnectionString").SetAttributeValue("value", "Data Source=" + Path.Combine(Root, "company.db"));
+        if (skipSetting != null)
+            Add(skipSetting).Remove();
+        config.Save(Path.Combine(App, "DorbeTro.dll.config"));
         Execute(File.ReadAllText(Setting("Schema")) + Seed);
     }
 
