@@ -875,8 +875,9 @@ namespace DorbeTro
                             {
                                 Console.WriteLine("Setting document quantity");
                                 // A failure here is appended to error without a break, so the
-                                // remaining lines are still read.
-                                o.Quantity = quantity;
+                                // remaining lines are still read. A Quantity cell that is not a
+                                // number is such a failure, not a quantity of 0.
+                                o.Quantity = CSVContainHeader(csv, "Quantity") ? csv.GetField<Double>("Quantity") : quantity;
                             }
                             catch (Exception e)
                             {
@@ -958,9 +959,9 @@ namespace DorbeTro
                             {
                                 Console.WriteLine("Setting document line selling price");
                                 // The price is rounded to two decimals before it is assigned. For
-                                // example, 19.994 becomes 19.99. An unparsable price has already
-                                // been read as 0.
-                                o.UnitSellingPrice = Math.Round(unitPrice, 2);
+                                // example, 19.994 becomes 19.99. A UnitPrice cell that is not a
+                                // number fails the file rather than giving a price of 0.
+                                o.UnitSellingPrice = Math.Round(CSVContainHeader(csv, "UnitPrice") ? csv.GetField<Double>("UnitPrice") : unitPrice, 2);
                             }
                             catch (Exception e)
                             {
@@ -1259,9 +1260,10 @@ namespace DorbeTro
                             catch (Exception e)
                             {
                                 SaveToDBException = true;
-                                // The stack traces are appended so the error file keeps the
-                                // earlier validation text as well.
-                                error += "\r\n" + e.StackTrace.ToString();
+                                // The exception (message and stack trace) and the base stack
+                                // trace are appended so the error file keeps the earlier
+                                // validation text as well.
+                                error += "\r\n" + e.ToString();
                                 error += "\r\n" + e.Source.ToString();
                                 error += "\r\n" + e.GetBaseException().StackTrace.ToString();
 

@@ -46,6 +46,8 @@ public class RuleTests
         importer.Csv("Export7.csv", "CustomerCode,CustomFieldOrder: ucNope,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,x,2026-12-07,BOLT,MAIN,1,3");
         importer.Csv("Export8.csv", "CustomerCode,DeliveryDate,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,soon,2026-12-07,BOLT,MAIN,1,3");
         importer.Csv("Export9.csv", "CustomerCode,DeliveryDate,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,2026-xx-01,2026-12-07,BOLT,MAIN,1,3");
+        importer.Csv("Export10.csv", "CustomerCode,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,2026-12-07,BOLT,MAIN,,3");
+        importer.Csv("Export11.csv", "CustomerCode,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,2026-12-07,BOLT,MAIN,1,abc");
         importer.Csv("ExportOk.csv", "CustomerCode,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,2026-12-07,BOLT,MAIN,1,3");
 
         importer.Run();
@@ -57,5 +59,23 @@ public class RuleTests
         Assert.Contains("The columns CustomerID or CustomerCode must be present in the file", importer.Read("FailedOrderImports/Export5.csvError.txt"));
         Assert.Contains("Make sure the ProductCode 'BOLT' is linked to the warehouse", importer.Read("FailedOrderImports/Export6.csvError.txt"));
         Assert.Contains("ucNope", importer.Read("FailedOrderImports/Export7.csvError.txt"));
+        Assert.Contains("Text: ''", importer.Read("FailedOrderImports/Export10.csvError.txt"));
+        Assert.Contains("Failed to set unit price", importer.Read("FailedOrderImports/Export11.csvError.txt"));
+    }
+
+    [Fact]
+    public void DeadlockedSaveEndsTheRunAndLeavesTheFileForTheNextRun()
+    {
+        using var importer = new Importer();
+        importer.Execute("CREATE TRIGGER busy BEFORE INSERT ON SalesDocument BEGIN SELECT RAISE(ABORT, 'Transaction was deadlocked on lock resources'); END;");
+        importer.Csv("Export1.csv", "CustomerCode,Date,ProductCode,Warehouse,Quantity,UnitPrice", "CASH,2026-12-09,BOLT,MAIN,1,3");
+
+        Assert.Equal(1, importer.Run().ExitCode);
+        Assert.True(File.Exists(importer.Orders + "Export1.csv"));
+        Assert.False(File.Exists(importer.Orders + "FailedOrderImports/Export1.csvError.txt"));
+
+        importer.Execute("DROP TRIGGER busy");
+        importer.Run();
+        Assert.Equal("SO0000001", importer.Rows("SELECT OrderNo FROM SalesDocument"));
     }
 }
