@@ -15,8 +15,8 @@ namespace DorbeTro
 {
     class Program
     {
-        private string ConString1;
-        private string ConString2;
+        private string ConnectionString;
+        private string CommonConnectionString;
         private string serialNum;
         private string authkey;
         private string DirectoryLoc;
@@ -30,9 +30,9 @@ namespace DorbeTro
         private static void Main(string[] args)
         {
             Program program = new Program();
-            program.ReplaceFilesWithTheCorrectSDKFiles(program.EvolutionSDKVersion);
+            program.LoadTheCorrectVersionSDKAssemblies(program.EvolutionSDKVersion);
             program.ReplaceTheCorrectVersionSDKFiles(program.EvolutionSDKVersion);
-            DatabaseContext.Initialise(program.ConString1, program.ConString2, program.serialNum, program.authkey);
+            DatabaseContext.Initialise(program.ConnectionString, program.CommonConnectionString, program.serialNum, program.authkey);
             program.DoOrders();
         }
 
@@ -119,7 +119,7 @@ namespace DorbeTro
                             // Reserved and confirmed quantities both start at the full line
                             // quantity. Further down they are capped by the stock free at the time
                             // of import.
-                            double quantitiyReserved = quantity;
+                            double quantityReserved = quantity;
                             double quantityConfirmed = quantity;
 
                             //first line, header
@@ -485,25 +485,25 @@ namespace DorbeTro
 
                                             // sage is unable to search for the address based on the 
                                             // ID provided, we set the address to the first physical address of the customer
-                                            string h1 = "";
-                                            string h2 = "";
-                                            string h3 = "";
-                                            string h4 = "";
-                                            string h5 = "";
-                                            string h6 = "";
+                                            string line1 = "";
+                                            string line2 = "";
+                                            string line3 = "";
+                                            string line4 = "";
+                                            string line5 = "";
+                                            string postalCode = "";
                                             Pastel.Evolution.Address physicalAdd = newSDRecord.Customer.PhysicalAddress;
                                             if (physicalAdd != null)
                                             {
                                                 // Each address line falls back to empty on its own,
                                                 // so one missing line does not discard the others.
-                                                try { h1 = TruncateLongString(physicalAdd.Line1, addressMaxLen); } catch (NullReferenceException) { h1 = ""; }
-                                                try { h2 = TruncateLongString(physicalAdd.Line2, addressMaxLen); } catch (NullReferenceException) { h2 = ""; }
-                                                try { h3 = TruncateLongString(physicalAdd.Line3, addressMaxLen); } catch (NullReferenceException) { h3 = ""; }
-                                                try { h4 = TruncateLongString(physicalAdd.Line4, addressMaxLen); } catch (NullReferenceException) { h4 = ""; }
-                                                try { h5 = TruncateLongString(physicalAdd.Line5, addressMaxLen); } catch (NullReferenceException) { h5 = ""; }
-                                                try { h6 = TruncateLongString(physicalAdd.PostalCode, addressMaxLen); } catch (NullReferenceException) { h6 = ""; }
+                                                try { line1 = TruncateLongString(physicalAdd.Line1, addressMaxLen); } catch (NullReferenceException) { line1 = ""; }
+                                                try { line2 = TruncateLongString(physicalAdd.Line2, addressMaxLen); } catch (NullReferenceException) { line2 = ""; }
+                                                try { line3 = TruncateLongString(physicalAdd.Line3, addressMaxLen); } catch (NullReferenceException) { line3 = ""; }
+                                                try { line4 = TruncateLongString(physicalAdd.Line4, addressMaxLen); } catch (NullReferenceException) { line4 = ""; }
+                                                try { line5 = TruncateLongString(physicalAdd.Line5, addressMaxLen); } catch (NullReferenceException) { line5 = ""; }
+                                                try { postalCode = TruncateLongString(physicalAdd.PostalCode, addressMaxLen); } catch (NullReferenceException) { postalCode = ""; }
                                             }
-                                            if ((h1 + h2 + h3 + h4 + h5 + h6).Trim().Equals("")) 
+                                            if ((line1 + line2 + line3 + line4 + line5 + postalCode).Trim().Equals("")) 
                                             {
                                                 Console.WriteLine("Using address from input file as postal on sales document was empty");
                                                 // The file's address is split on Environment.NewLine
@@ -511,17 +511,17 @@ namespace DorbeTro
                                                 // lines leaves the remaining slots empty through the
                                                 // index catches.
                                                 string[] input = addressDelivery.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
-                                                try { h1 = TruncateLongString(input[0], addressMaxLen); } catch (IndexOutOfRangeException) { h1 = ""; }
-                                                try { h2 = TruncateLongString(input[1], addressMaxLen); } catch (IndexOutOfRangeException) { h2 = ""; }
-                                                try { h3 = TruncateLongString(input[2], addressMaxLen); } catch (IndexOutOfRangeException) { h3 = ""; }
-                                                try { h4 = TruncateLongString(input[3], addressMaxLen); } catch (IndexOutOfRangeException) { h4 = ""; }
-                                                try { h5 = TruncateLongString(input[4], addressMaxLen); } catch (IndexOutOfRangeException) { h5 = ""; }
-                                                try { h6 = TruncateLongString(input[5], addressMaxLen); } catch (IndexOutOfRangeException) { h6 = ""; }
+                                                try { line1 = TruncateLongString(input[0], addressMaxLen); } catch (IndexOutOfRangeException) { line1 = ""; }
+                                                try { line2 = TruncateLongString(input[1], addressMaxLen); } catch (IndexOutOfRangeException) { line2 = ""; }
+                                                try { line3 = TruncateLongString(input[2], addressMaxLen); } catch (IndexOutOfRangeException) { line3 = ""; }
+                                                try { line4 = TruncateLongString(input[3], addressMaxLen); } catch (IndexOutOfRangeException) { line4 = ""; }
+                                                try { line5 = TruncateLongString(input[4], addressMaxLen); } catch (IndexOutOfRangeException) { line5 = ""; }
+                                                try { postalCode = TruncateLongString(input[5], addressMaxLen); } catch (IndexOutOfRangeException) { postalCode = ""; }
 
                                             }
 
 
-                                            newSDRecord.DeliverTo = new Address(h1, h2, h3, h4, h5, h6);
+                                            newSDRecord.DeliverTo = new Address(line1, line2, line3, line4, line5, postalCode);
                                         }
                                         Console.WriteLine("Delivery address setting done");
 
@@ -551,35 +551,35 @@ namespace DorbeTro
                                         // characters.
                                         if (newSDRecord.InvoiceTo == null || newSDRecord.InvoiceTo.ToString().Trim().Equals(""))
                                         {
-                                            string k = "";
-                                            string l = "";
-                                            string m = "";
-                                            string n = "";
-                                            string q = "";
-                                            string p = "";
+                                            string line1 = "";
+                                            string line2 = "";
+                                            string line3 = "";
+                                            string line4 = "";
+                                            string line5 = "";
+                                            string postalCode = "";
                                             Pastel.Evolution.Address postalAdd = newSDRecord.Customer.PostalAddress;
                                             if (postalAdd != null)
                                             {
                                                 Console.WriteLine("Using the customer's postal to populate postal");
-                                                try { k = TruncateLongString(postalAdd.Line1, addressMaxLen); } catch (NullReferenceException) { k = ""; }
-                                                try { l = TruncateLongString(postalAdd.Line2, addressMaxLen); } catch (NullReferenceException) { l = ""; }
-                                                try { m = TruncateLongString(postalAdd.Line3, addressMaxLen); } catch (NullReferenceException) { m = ""; }
-                                                try { n = TruncateLongString(postalAdd.Line4, addressMaxLen); } catch (NullReferenceException) { n = ""; }
-                                                try { q = TruncateLongString(postalAdd.Line5, addressMaxLen); } catch (NullReferenceException) { q = ""; }
-                                                try { p = TruncateLongString(postalAdd.PostalCode, addressMaxLen); } catch (NullReferenceException) { p = ""; }
+                                                try { line1 = TruncateLongString(postalAdd.Line1, addressMaxLen); } catch (NullReferenceException) { line1 = ""; }
+                                                try { line2 = TruncateLongString(postalAdd.Line2, addressMaxLen); } catch (NullReferenceException) { line2 = ""; }
+                                                try { line3 = TruncateLongString(postalAdd.Line3, addressMaxLen); } catch (NullReferenceException) { line3 = ""; }
+                                                try { line4 = TruncateLongString(postalAdd.Line4, addressMaxLen); } catch (NullReferenceException) { line4 = ""; }
+                                                try { line5 = TruncateLongString(postalAdd.Line5, addressMaxLen); } catch (NullReferenceException) { line5 = ""; }
+                                                try { postalCode = TruncateLongString(postalAdd.PostalCode, addressMaxLen); } catch (NullReferenceException) { postalCode = ""; }
                                             }
-                                            if ((k + l + m + n + q + p).Trim().Equals(""))
+                                            if ((line1 + line2 + line3 + line4 + line5 + postalCode).Trim().Equals(""))
                                             {
                                                 Console.WriteLine("Using address from input file as postal on invoice was empty");
                                                 string[] input = addressPostal.Split(new string[] { Environment.NewLine }, StringSplitOptions.None);
-                                                try { k = TruncateLongString(input[0], addressMaxLen); } catch (IndexOutOfRangeException) { k = ""; }
-                                                try { l = TruncateLongString(input[1], addressMaxLen); } catch (IndexOutOfRangeException) { l = ""; }
-                                                try { m = TruncateLongString(input[2], addressMaxLen); } catch (IndexOutOfRangeException) { m = ""; }
-                                                try { n = TruncateLongString(input[3], addressMaxLen); } catch (IndexOutOfRangeException) { n = ""; }
-                                                try { q = TruncateLongString(input[4], addressMaxLen); } catch (IndexOutOfRangeException) { q = ""; }
-                                                try { p = TruncateLongString(input[5], addressMaxLen); } catch (IndexOutOfRangeException) { p = ""; }
+                                                try { line1 = TruncateLongString(input[0], addressMaxLen); } catch (IndexOutOfRangeException) { line1 = ""; }
+                                                try { line2 = TruncateLongString(input[1], addressMaxLen); } catch (IndexOutOfRangeException) { line2 = ""; }
+                                                try { line3 = TruncateLongString(input[2], addressMaxLen); } catch (IndexOutOfRangeException) { line3 = ""; }
+                                                try { line4 = TruncateLongString(input[3], addressMaxLen); } catch (IndexOutOfRangeException) { line4 = ""; }
+                                                try { line5 = TruncateLongString(input[4], addressMaxLen); } catch (IndexOutOfRangeException) { line5 = ""; }
+                                                try { postalCode = TruncateLongString(input[5], addressMaxLen); } catch (IndexOutOfRangeException) { postalCode = ""; }
                                             }
-                                            newSDRecord.InvoiceTo = new Address(k, l, m, n, q, p);
+                                            newSDRecord.InvoiceTo = new Address(line1, line2, line3, line4, line5, postalCode);
                                         }
                                         Console.WriteLine("Done setting the address");
                                     }
@@ -899,9 +899,9 @@ namespace DorbeTro
                                     InventoryItem inventoryItem = o.InventoryItem;
                                     Console.WriteLine("Quantity on Hand for product " + GetFieldValueFromCSV(csv, "ProductCode") + " is " + inventoryItem.QtyFree);
 
-                                    if (inventoryItem.QtyFree >= quantitiyReserved)
+                                    if (inventoryItem.QtyFree >= quantityReserved)
                                     {
-                                        o.Reserved = quantitiyReserved;
+                                        o.Reserved = quantityReserved;
                                     }
                                     else if (inventoryItem.QtyFree >= 0)
                                     {
@@ -1273,7 +1273,7 @@ namespace DorbeTro
                                 // files are left unprocessed as well. The document may already
                                 // exist in the database at this point, as the comment below notes.
                                 const string Timeout = @"The timeout period elapsed prior to completion of the operation";
-                                const string StoreDeletedPriceChange = @"deadlocked on lock";
+                                const string Deadlock = @"deadlocked on lock";
                                 //we exit here because the order could have been saved, but it did not return properly.
                                 if (error.Contains(Timeout))
                                 {
@@ -1281,7 +1281,7 @@ namespace DorbeTro
                                     Console.WriteLine("The timeout period elapsed prior to completion of the operation: " + error);
                                     Environment.Exit(1);
                                 }
-                                else if (error.Contains(StoreDeletedPriceChange))
+                                else if (error.Contains(Deadlock))
                                 {
                                     Console.WriteLine("deadlocked on lock: " + error);
                                     Environment.Exit(1);
@@ -1366,8 +1366,8 @@ namespace DorbeTro
             // A missing key makes the indexer return null, so the .Value access throws during
             // construction, before any file is read.
             DirectoryLoc = settings["DirectoryLoc"].Value;
-            ConString1 = settings["ConnectionString"].Value;
-            ConString2 = settings["CommonConnectionString"].Value;
+            ConnectionString = settings["ConnectionString"].Value;
+            CommonConnectionString = settings["CommonConnectionString"].Value;
             EvolutionSDKVersion = settings["EvolutionSDKVersion"].Value;
             serialNum = settings["serialNum"].Value;
             authkey = settings["authKey"].Value;
@@ -1451,7 +1451,7 @@ namespace DorbeTro
         /// Every DLL in the versioned SDKs folder is loaded into this AppDomain. Requests for
         /// Pastel.Evolution are then redirected to the copy in that folder.
         /// </summary>
-        private void ReplaceFilesWithTheCorrectSDKFiles(string version)
+        private void LoadTheCorrectVersionSDKAssemblies(string version)
         {
             Console.WriteLine("Version received: " + version);
             Console.WriteLine("Path of SDK folder: " + AppDomain.CurrentDomain.BaseDirectory + "SDKs" + Path.DirectorySeparatorChar + "Pastel.Evolution." + version + Path.DirectorySeparatorChar);
