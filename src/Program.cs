@@ -2,7 +2,6 @@ using CsvHelper;
 using CsvHelper.Configuration;
 using Pastel.Evolution;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Globalization;
@@ -70,7 +69,7 @@ namespace DorbeTro
                         // every column name used, because CSVContainHeader looks columns up by
                         // these names.
                         csv.ReadHeader();
-                        IEnumerable<string> customFieldHeaderNames = csv.Context.Reader.HeaderRecord.ToList().Where(h => h.StartsWith("CustomFieldOrder:") || h.StartsWith("CustomFieldOrderDetail:"));
+                        IEnumerable<string> customFieldHeaderNames = csv.Context.Reader.HeaderRecord.Where(h => h.StartsWith("CustomFieldOrder:") || h.StartsWith("CustomFieldOrderDetail:"));
 
                         string type = "";
                         
@@ -246,7 +245,7 @@ namespace DorbeTro
                                     {
                                         if (!reference.Equals(""))
                                         {
-                                            Console.WriteLine("Setting the External Reference number to: " + reference.ToString());
+                                            Console.WriteLine("Setting the External Reference number to: " + reference);
                                             //set the reference and see if this works..
                                             newSDRecord.ExternalOrderNo = TruncateLongString(reference, 50);
                                         }
@@ -272,7 +271,7 @@ namespace DorbeTro
                                 {
                                     Console.WriteLine("Loading customfield values");
                                     //Add values for all custom fields on the header
-                                    foreach (string header in customFieldHeaderNames.ToList())
+                                    foreach (string header in customFieldHeaderNames)
                                     {
                                         // set customfield data
                                         try
@@ -672,8 +671,7 @@ namespace DorbeTro
                                         if (!String.IsNullOrEmpty(orderStatusCode))
                                         {
                                             Console.WriteLine("Setting the document status on the header");
-                                            OrderStatus st = new OrderStatus(orderStatusCode);
-                                            newSDRecord.OrderStatus = st;
+                                            newSDRecord.OrderStatus = new OrderStatus(orderStatusCode);
                                         }
                                     }
                                     catch (Exception e)
@@ -1194,23 +1192,19 @@ namespace DorbeTro
                                 {
                                     if (type.Equals("quote"))
                                     {
-                                        string quoteNo = newSDRecord.OrderNo;
-                                        Console.WriteLine("Quote " + quoteNo + " was added to Sage Evolution");
+                                        Console.WriteLine("Quote " + newSDRecord.OrderNo + " was added to Sage Evolution");
                                     }
                                     else if (type.Equals("order"))
                                     {
-                                        string orderNo = newSDRecord.OrderNo;
-                                        Console.WriteLine("Order " + orderNo + " was added to Sage Evolution");
+                                        Console.WriteLine("Order " + newSDRecord.OrderNo + " was added to Sage Evolution");
                                     }
                                     else if (type.Equals("retail"))
                                     {
-                                        string retailNo = newSDRecord.OrderNo;
-                                        Console.WriteLine("Retail order " + retailNo + " was added to Sage Evolution");
+                                        Console.WriteLine("Retail order " + newSDRecord.OrderNo + " was added to Sage Evolution");
                                     }
                                     else
                                     {
-                                        string creditNoteNo = newSDRecord.OrderNo;
-                                        Console.WriteLine("Credit Note " + creditNoteNo + " was added to Sage Evolution");
+                                        Console.WriteLine("Credit Note " + newSDRecord.OrderNo + " was added to Sage Evolution");
                                     }
                                 }
 
@@ -1237,23 +1231,19 @@ namespace DorbeTro
                                 {
                                     if (type.Equals("quote"))
                                     {
-                                        string quoteNo = newSDRecord.OrderNo;
-                                        outputFile.WriteLine("Quote " + quoteNo + " was added to Sage Evolution");
+                                        outputFile.WriteLine("Quote " + newSDRecord.OrderNo + " was added to Sage Evolution");
                                     }
                                     else if (type.Equals("order"))
                                     {
-                                        string orderNo = newSDRecord.OrderNo;
-                                        outputFile.WriteLine("Order " + orderNo + " was added to Sage Evolution");
+                                        outputFile.WriteLine("Order " + newSDRecord.OrderNo + " was added to Sage Evolution");
                                     }
                                     else if (type.Equals("retail"))
                                     {
-                                        string retailNo = newSDRecord.OrderNo;
-                                        outputFile.WriteLine("Retail order " + retailNo + " was added to Sage Evolution");
+                                        outputFile.WriteLine("Retail order " + newSDRecord.OrderNo + " was added to Sage Evolution");
                                     }
                                     else
                                     {
-                                        string creditNoteNo = newSDRecord.OrderNo;
-                                        outputFile.WriteLine("Credit Note " + creditNoteNo + " was added to Sage Evolution");
+                                        outputFile.WriteLine("Credit Note " + newSDRecord.OrderNo + " was added to Sage Evolution");
                                     }
                                 }
                             }
@@ -1593,7 +1583,7 @@ namespace DorbeTro
         private string[] GetAllDllsInFolder ( string location )
         {
             Console.WriteLine("Location received in GetAllDllsInFolder: " + location);
-            return Directory.GetFiles (location, "*.dll").ToArray ();
+            return Directory.GetFiles (location, "*.dll");
 
         }
 
